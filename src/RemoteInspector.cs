@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using UnityEngine;
 
 namespace TorvaRio.RemoteInspector {
@@ -72,15 +73,15 @@ namespace TorvaRio.RemoteInspector {
 
             NetworkStream tcpStream = tcpClient.GetStream();
 
-            // Connected reflects the last socket operation, so a dropped peer may only be noticed
-            // after a later read or write fails.
-            if (tcpClient.Connected) {
+            // Connected reflects the last socket operation, so a peer that has closed is seen by a
+            // socket that polls readable with nothing to read.
+            if (tcpClient.Connected && !(tcpClient.Client.Poll(0, SelectMode.SelectRead) && tcpClient.Available == 0)) {
                 if (tcpStream.DataAvailable) {
 
 
                     // One Read per frame takes whatever bytes have arrived, up to 1 MiB, and
-                    // treats them as one message; two messages arriving together, or one split
-                    // across reads, are passed as a single chunk.
+                    // hands each line of it on as one message; one split across reads is not
+                    // joined.
                     byte[] receiveBytes = new byte[1024 * 1024]; // 1Mb, overkill, but who cares
                     int bytesRead = tcpStream.Read(receiveBytes, 0, receiveBytes.Length);
 
@@ -90,7 +91,9 @@ namespace TorvaRio.RemoteInspector {
                     byte[] data = new byte[bytesRead];
                     Array.Copy(receiveBytes, data, bytesRead);
 
-                    OnReceive(data);
+                    foreach (string line in Encoding.UTF8.GetString(data).Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries)) {
+                        OnReceive(Encoding.UTF8.GetBytes(line));
+                    }
                 }
 
             }

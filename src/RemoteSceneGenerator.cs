@@ -27,10 +27,8 @@ namespace TorvaRio.RemoteInspector {
         /// </summary>
         private static IEnumerable<GameObject> RootUnityObjects {
             get {
-                // Without an includeInactive argument this only finds active objects, so inactive
-                // roots and inactive subtrees under active roots that lack active descendants are
-                // not listed.
-                IEnumerable<GameObject> gameObjects = UnityEngine.Object.FindObjectsOfType<GameObject>();
+                // includeInactive finds inactive objects too, so a root switched off is still listed.
+                IEnumerable<GameObject> gameObjects = UnityEngine.Object.FindObjectsOfType<GameObject>(true);
                 HashSet<GameObject> rootObjects = new HashSet<GameObject>();
                 foreach (GameObject obj in gameObjects) {
                     GameObject o = obj;
