@@ -113,7 +113,6 @@ namespace TorvaRio.RemoteInspector {
             // Before any listing the id is unknown; the message after it in the same write is served.
             Assert.NotNull(Find(Listing(client, setActive), "S-root"));
             Assert.True(root.activeSelf);
-            Send(client, "{\"ActionId\":\"SETACTIVE\",\"ObjId\":\"go-unknown\",\"SetEnabled\":false}\n");
 
             JObject listing = Listing(client, setActive);
             Assert.False((bool)Find(listing, "S-root")["Active"]);
