@@ -71,11 +71,11 @@ namespace TorvaRio.RemoteInspector {
                 return;
             }
 
-            NetworkStream tcpStream = tcpClient.GetStream();
-
             // Connected reflects the last socket operation, so a peer that has closed is seen by a
-            // socket that polls readable with nothing to read.
+            // socket that polls readable with nothing to read. Once a write has failed, Connected is
+            // false and GetStream throws, so the stream is only taken while connected.
             if (tcpClient.Connected && !(tcpClient.Client.Poll(0, SelectMode.SelectRead) && tcpClient.Available == 0)) {
+                NetworkStream tcpStream = tcpClient.GetStream();
                 if (tcpStream.DataAvailable) {
 
 
@@ -110,7 +110,8 @@ namespace TorvaRio.RemoteInspector {
 
         /// <summary>
         /// Writes asynchronously so the frame is not held up by a large hierarchy; the callback
-        /// runs off the main thread and only logs and ends the write.
+        /// runs off the main thread and only logs and ends the write; a write to a peer that has gone
+        /// is logged, and Update then closes the connection.
         /// </summary>
         private void SendMessage(Message msg) {
             byte[] data = RemoteInspectorProtocol.CreateMessage(msg);
@@ -120,7 +121,12 @@ namespace TorvaRio.RemoteInspector {
                 NetworkStream stream = tcpClient.GetStream();
                 stream.BeginWrite(data, 0, data.Length, (result) => {
                     UnityEngine.Debug.Log("[remoteinspector] Sent " + data.Length + " bytes.");
-                    stream.EndWrite(result);
+                    try {
+                        stream.EndWrite(result);
+                    }
+                    catch (Exception e) {
+                        UnityEngine.Debug.LogError("[remoteinspector] Send failed: " + e.Message);
+                    }
                 }, null);
             }
             else {
@@ -134,8 +140,10 @@ namespace TorvaRio.RemoteInspector {
         /// </summary>
         private void Close() {
             UnityEngine.Debug.Log("[remoteinspector] closing connection");
-            tcpClient.GetStream().Flush();
-            tcpClient.GetStream().Close();
+            if (tcpClient.Connected) {
+                tcpClient.GetStream().Flush();
+                tcpClient.GetStream().Close();
+            }
             tcpClient.Close();
             tcpClient = null;
         }
@@ -180,7 +188,7 @@ namespace TorvaRio.RemoteInspector {
         }
 
         /// <summary>
-        /// Acts as a switch: the first call disables every MonoBehaviour except this one and
+        /// Acts as a switch: the first call disables every enabled MonoBehaviour except this one and
         /// remembers them, the next call re-enables exactly those. Components created in between
         /// are not affected.
         /// </summary>
@@ -200,7 +208,7 @@ namespace TorvaRio.RemoteInspector {
                 foreach (MonoBehaviour b in mb) {
                     // Skipping itself keeps Update running, otherwise the connection would stop
                     // being served.
-                    if (b != this) {
+                    if (b != this && b.enabled) {
                         l.Add(b);
                         b.enabled = false;
                     }
@@ -220,10 +228,10 @@ namespace TorvaRio.RemoteInspector {
                 List<Canvas> l = new List<Canvas>();
                 Canvas[] mb = FindObjectsOfType<Canvas>();
                 foreach (Canvas b in mb) {
-
-                    l.Add(b);
-                    b.enabled = false;
-
+                    if (b.enabled) {
+                        l.Add(b);
+                        b.enabled = false;
+                    }
                 }
                 disabledCanvases = l.ToArray();
             }
@@ -240,8 +248,10 @@ namespace TorvaRio.RemoteInspector {
                 List<Renderer> l = new List<Renderer>();
                 Renderer[] mb = FindObjectsOfType<Renderer>();
                 foreach (Renderer b in mb) {
-                    l.Add(b);
-                    b.enabled = false;
+                    if (b.enabled) {
+                        l.Add(b);
+                        b.enabled = false;
+                    }
                 }
                 disabledRenderers = l.ToArray();
             }

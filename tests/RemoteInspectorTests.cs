@@ -79,6 +79,16 @@ namespace TorvaRio.RemoteInspector {
             Listing(second, "");
             second.Close();
             Pump(() => inspector.Client == null);
+            TcpClient third = Connect();
+            Listing(third, "");
+
+            // Closing with a reply unread resets the connection, so the game's next write fails.
+            Send(third, "{\"ActionId\":\"GETHIERARCHY\"}\n");
+            Pump(() => third.Available > 0);
+            third.Close();
+            Thread.Sleep(100);
+            inspector.Disconnect();
+            Pump(() => inspector.Client == null);
             Listing(Connect(), "");
         }
 
