@@ -31,9 +31,7 @@ namespace TorvaRio.RemoteInspector {
                 IEnumerable<GameObject> gameObjects = UnityEngine.Object.FindObjectsOfType<GameObject>(true);
                 HashSet<GameObject> rootObjects = new HashSet<GameObject>();
                 foreach (GameObject obj in gameObjects) {
-                    GameObject o = obj;
-
-                    Transform root = o.transform.root;
+                    Transform root = obj.transform.root;
                     GameObject rootObj = root.gameObject;
 
                     // Roots with any hide flag set or marked static are left out together with all
