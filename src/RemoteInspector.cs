@@ -226,8 +226,8 @@ namespace TorvaRio.RemoteInspector {
             }
             else {
                 List<Canvas> l = new List<Canvas>();
-                Canvas[] mb = FindObjectsOfType<Canvas>();
-                foreach (Canvas b in mb) {
+                Canvas[] canvases = FindObjectsOfType<Canvas>();
+                foreach (Canvas b in canvases) {
                     if (b.enabled) {
                         l.Add(b);
                         b.enabled = false;
@@ -246,8 +246,8 @@ namespace TorvaRio.RemoteInspector {
             }
             else {
                 List<Renderer> l = new List<Renderer>();
-                Renderer[] mb = FindObjectsOfType<Renderer>();
-                foreach (Renderer b in mb) {
+                Renderer[] renderers = FindObjectsOfType<Renderer>();
+                foreach (Renderer b in renderers) {
                     if (b.enabled) {
                         l.Add(b);
                         b.enabled = false;
